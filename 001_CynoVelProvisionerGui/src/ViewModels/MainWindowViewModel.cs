@@ -72,7 +72,7 @@ namespace CynoVel.Provisioner.Gui.ViewModels
 
         public bool IsUpToDate => VersionChecked && !IsOutdated;
 
-        public ObservableCollection<StatusLine> StatusLines { get; } = new();
+        public ObservableCollection<StatusLineViewModel> StatusLines { get; } = new();
 
         public MainWindowViewModel()
         {
@@ -191,7 +191,7 @@ namespace CynoVel.Provisioner.Gui.ViewModels
             var input = new ProvisionInput(
                 BackendUrl: BackendUrl.Trim(),
                 Code: Code.Trim().ToUpperInvariant(),
-                RouterIpOverride: RouterIp.Trim(),
+                RouterIp: RouterIp.Trim(),
                 AdminUser: AdminUser.Trim(),
                 AdminPassword: AdminPassword,
                 NewPassword: NewPassword,
@@ -201,7 +201,7 @@ namespace CynoVel.Provisioner.Gui.ViewModels
 
             // Progress<T> captura o SynchronizationContext atual aqui — como estamos
             // na thread de UI, as atualizações de ReportAsync caem de volta na UI.
-            var progress = new Progress<ProvisionProgress>(p => StatusLines.Add(new StatusLine(p)));
+            var progress = new Progress<ProvisionProgress>(p => StatusLines.Add(new StatusLineViewModel(p)));
 
             var outcome = await new ProvisioningService().RunAsync(input, progress);
             if (outcome.Success)
