@@ -25,7 +25,7 @@ public partial class RutosClient
     private const string ResetEndpoint = "/api/firmware/actions/factory_reset";
 
     /// <summary>Endereço de fábrica do roteador, procurado de volta depois do reset.</summary>
-    private const string FactoryIp = "192.168.1.1";
+    private static readonly string FactoryIp = Environment.GetEnvironmentVariable("PROVISIONER_FACTORY_IP") ?? "192.168.1.1";
 
     public bool SystemPluginInstalled { get; private set; }
 
