@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -9,7 +10,8 @@ namespace CynoVel.Provisioner.Core;
 /// <summary>
 /// Cliente do REST API do RutOS (padrão do firmware atual). Login em POST /api/login com
 /// {username,password} → token, enviado depois como Bearer em todas as chamadas.
-/// O certificado do roteador é autoassinado.
+/// O certificado do roteador é autoassinado: o primeiro que ele apresenta fica fixado e só
+/// ele é aceito depois.
 /// </summary>
 public partial class RutosClient
 {
@@ -21,6 +23,8 @@ public partial class RutosClient
     // cair com "Authentication required" no meio do caminho.
     private string? _user;
     private string? _password;
+    // Impressão SHA-256 do certificado fixado.
+    private string? _certificateHash;
 
     private const string ResetEndpoint = "/api/firmware/actions/factory_reset";
 
@@ -33,7 +37,8 @@ public partial class RutosClient
     {
         var handler = new HttpClientHandler
         {
-            ServerCertificateCustomValidationCallback = (_, _, _, _) => true
+            ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert != null
+                && cert.GetCertHashString(HashAlgorithmName.SHA256) == (_certificateHash ??= cert.GetCertHashString(HashAlgorithmName.SHA256))
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
         _baseUrl = $"https://{routerIp}";
@@ -323,6 +328,7 @@ public partial class RutosClient
         try { await RestPostAsync(ResetEndpoint, new { data = new { reset = "0" } }); }
         catch (HttpRequestException) { }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested) { }
+        _certificateHash = null; // o reset apaga o certificado; o roteador gera outro ao religar
         report("O roteador voltou de fábrica e está reiniciando (alguns minutos)...");
 
         await Task.Delay(TimeSpan.FromSeconds(45), ct);

@@ -19,6 +19,17 @@ public class ProvisioningServiceTests
     }
 
     [Fact]
+    public async Task RouterAnsweringWithAnotherCertificateMidSession_IsRefused()
+    {
+        var rutos = new RutosClient(StandIns.RouterIp);
+        await using (await StandIns.StartAsync())
+            Assert.True(await rutos.ProbeAsync());
+        await using var sameAddressOtherCertificate = await StandIns.StartAsync();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => rutos.LoginAsync("admin", "Admin01"));
+    }
+
+    [Fact]
     public async Task FactoryReset_ComesBackAtTheFactoryAddressAndCompletesTheFirstLogin()
     {
         await using var standIns = await StandIns.StartAsync("--Router:Password=Antiga1", "--Router:LabelPassword=Etiqueta9");
