@@ -37,8 +37,8 @@ public partial class RutosClient
     {
         var handler = new HttpClientHandler
         {
-            ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert != null
-                && cert.GetCertHashString(HashAlgorithmName.SHA256) == (_certificateHash ??= cert.GetCertHashString(HashAlgorithmName.SHA256))
+            ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
+                cert?.GetCertHashString(HashAlgorithmName.SHA256) is { } hash && hash == (_certificateHash ??= hash)
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
         _baseUrl = $"https://{routerIp}";
