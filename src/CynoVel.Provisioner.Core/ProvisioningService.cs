@@ -24,7 +24,7 @@ public class ProvisioningService
 
         try
         {
-            // 1) Detectar
+            // Detectar
             Info("Detectando o roteador na rede...");
             var rutos = new RutosClient(input.RouterIp);
             if (!await rutos.ProbeAsync())
@@ -32,7 +32,7 @@ public class ProvisioningService
             Ok("Roteador Teltonika encontrado.");
             ct.ThrowIfCancellationRequested();
 
-            // 2) Autenticar (local) + identidade
+            // Autenticar (local) + identidade
             Info("Autenticando no roteador (local)...");
             await rutos.LoginAsync(input.AdminUser, input.AdminPassword);
             Ok("Autenticado — a senha não sai da sua rede.");
@@ -43,7 +43,7 @@ public class ProvisioningService
             Ok($"Serial {identity.SerialNumber} · MAC {identity.MacAddress}");
             ct.ThrowIfCancellationRequested();
 
-            // 3) Conectividade básica do roteador — internet não é requisito para ativar.
+            // Conectividade básica do roteador — internet não é requisito para ativar.
             Info("Conferindo se o roteador tem internet...");
             var connectivity = await rutos.ReadConnectivityAsync();
             string? noInternetWarning = null;
@@ -62,8 +62,8 @@ public class ProvisioningService
 
             var alveno = new AlvenoClient(input.BackendUrl);
 
-            // 3.5) Firmware do aparelho vs. versão homologada no painel. Exato obrigatório:
-            //       divergência bloqueia ANTES de qualquer alteração.
+            // Firmware do aparelho vs. versão homologada no painel. Exato obrigatório:
+            // divergência bloqueia ANTES de qualquer alteração.
             ct.ThrowIfCancellationRequested();
             Info("Conferindo a versão do firmware...");
             var currentFw = await rutos.GetFirmwareVersionAsync(); // ex.: RUTAX08_R_00.07.22.4
@@ -80,7 +80,7 @@ public class ProvisioningService
                     new FirmwareFallback(pin.Version, pin.Url[(pin.Url.LastIndexOf('/') + 1)..], pin.Url));
             Ok($"Firmware na versão homologada ({currentFw}).");
 
-            // 3.6) Reset de fábrica no início da ativação (antes de qualquer configuração).
+            // Reset de fábrica no início da ativação (antes de qualquer configuração).
             if (input.FactoryReset)
             {
                 ct.ThrowIfCancellationRequested();
@@ -91,7 +91,7 @@ public class ProvisioningService
 
             ct.ThrowIfCancellationRequested();
 
-            // 4) Senha do root: troca ANTES de gerar chaves ou registrar, para o painel
+            // Senha do root: troca ANTES de gerar chaves ou registrar, para o painel
             // guardar a senha já definitiva. Com o primeiro acesso pendente, conclui-o
             // definindo a senha; se não for aceito, volta a entrar com a senha atual e
             // segue pela troca de senha comum.
@@ -142,7 +142,7 @@ public class ProvisioningService
                 adminPassword = input.AdminPassword;
             }
 
-            // 3.7) Hotspot preparado na ativação (sessão já na senha final). Falha na
+            // Hotspot preparado na ativação (sessão já na senha final). Falha na
             // instalação não falha a ativação — fica como aviso.
             ct.ThrowIfCancellationRequested();
             Info("Preparando o Hotspot no roteador...");
@@ -164,7 +164,7 @@ public class ProvisioningService
                 progress.Report(new ProvisionProgress(ProgressLevel.Error, hotspotWarning!));
             }
 
-            // 4) Chaves WG geradas pelo próprio roteador
+            // Chaves WG geradas pelo próprio roteador
             WireGuardKeyPair? keys = null;
             if (input.UsesVpn)
             {
@@ -176,7 +176,7 @@ public class ProvisioningService
 
             ct.ThrowIfCancellationRequested();
 
-            // 5) Registrar no painel
+            // Registrar no painel
             Info("Registrando no cynoVel...");
             var macs = await rutos.ReadRadioMacsAsync();
             var enroll = await alveno.EnrollAsync(new EnrollRequest
@@ -207,7 +207,7 @@ public class ProvisioningService
                 var wg = enroll.Wireguard!;
                 ct.ThrowIfCancellationRequested();
 
-                // 6) Aplicar VPN
+                // Aplicar VPN
                 Info("Configurando o túnel VPN no roteador...");
                 // Keys come from the earlier VPN-only step, so they are present whenever this
                 // branch runs.
@@ -222,7 +222,7 @@ public class ProvisioningService
 
             ct.ThrowIfCancellationRequested();
 
-            // 7) Telemetria MQTT
+            // Telemetria MQTT
             Info(input.UsesVpn ? "Configurando telemetria (pelo túnel)..." : "Configurando telemetria...");
             // Telemetry is configured after the tunnel, so with VPN it goes through the tunnel.
             await rutos.ApplyMonitoringAsync(enroll.Mqtt);
