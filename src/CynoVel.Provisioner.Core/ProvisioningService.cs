@@ -1,5 +1,3 @@
-using CynoVel.Provisioner.Core;
-
 namespace CynoVel.Provisioner.Core;
 
 public record ProvisionOutcome(
@@ -161,7 +159,7 @@ public class ProvisioningService
                 hotspotWarning = connectivity.HasInternet
                     ? $"O pacote de Hotspot não foi instalado: {hotspotDetail} O painel tenta de novo quando você ligar o portal."
                     : "O pacote de Hotspot não foi instalado porque o roteador está sem internet — ele baixa o pacote da Teltonika.";
-                progress.Report(new ProvisionProgress(ProgressLevel.Error, hotspotWarning!));
+                progress.Report(new ProvisionProgress(ProgressLevel.Error, hotspotWarning));
             }
 
             // Chaves WG geradas pelo próprio roteador
@@ -192,7 +190,7 @@ public class ProvisioningService
                 ApiPassword = adminPassword,
                 RadioMacs = macs
             });
-            Ok($"Aprovado pelo servidor.");
+            Ok("Aprovado pelo servidor.");
 
             // The server response must match the VPN choice in both directions; any mismatch stops
             // the run after the router is already registered.
