@@ -200,7 +200,7 @@ namespace CynoVel.Provisioner.Gui.ViewModels
                 KeepSettings: true);
 
             // Progress<T> captura o SynchronizationContext atual aqui — como estamos
-            // na thread de UI, as atualizações de ReportAsync caem de volta na UI.
+            // na thread de UI, as atualizações de Report caem de volta na UI.
             var progress = new Progress<ProvisionProgress>(p => StatusLines.Add(new StatusLineViewModel(p)));
 
             var outcome = await new ProvisioningService().RunAsync(input, progress);
